@@ -51,6 +51,17 @@ namespace RallaLio
         }
     }
 
+    internal static class Gfx
+    {
+        // Cor a caminho de b: t = 0 dá a, t = 1 dá b, canal a canal.
+        public static Color Mix(Color a, Color b, float t)
+        {
+            return Color.FromArgb(
+                (int)Math.Round(a.A + (b.A - a.A) * t), (int)Math.Round(a.R + (b.R - a.R) * t),
+                (int)Math.Round(a.G + (b.G - a.G) * t), (int)Math.Round(a.B + (b.B - a.B) * t));
+        }
+    }
+
     internal static class Fonts
     {
         // Cinzel: arquivos TTF (SemiBold e Bold) embutidos como recursos e entregues
