@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Text;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -46,7 +47,7 @@ namespace RallaLio
             splash.BackColor = p.Back;
             splash.Paint += delegate(object sender, PaintEventArgs e)
             {
-                e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+                e.Graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
                 using (Pen pen = new Pen(p.Border)) e.Graphics.DrawRectangle(pen, 0, 0, 419, 179);
                 using (Brush b = new SolidBrush(p.Gold)) e.Graphics.DrawString("RallaLio", Fonts.DisplayBold(30), b, 32, 44);
                 using (Brush b = new SolidBrush(p.Muted)) e.Graphics.DrawString(status, Fonts.Ui(14), b, 34, 116);

@@ -328,7 +328,7 @@ namespace RallaLio
                         Restarting = true;
                         List<string> a = new List<string>(Args);
                         a.Add("--updated");
-                        try { System.Diagnostics.Process.Start(Application.ExecutablePath, QuoteArgs(a)); }
+                        try { Process.Start(Application.ExecutablePath, QuoteArgs(a)); }
                         catch { Restarting = false; }
                         // When the relaunch fails, Restarting is reset and startup continues with
                         // the current executable.
