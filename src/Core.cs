@@ -266,10 +266,9 @@ namespace RallaLio
                         string[] p = ln.Split('\t');
                         if (p.Length == 4 && Util.IsSha(p[0]))
                         {
-                            var it = new Item { Sha = p[0], Size = long.Parse(p[1], CultureInfo.InvariantCulture), Ticks = long.Parse(p[2], CultureInfo.InvariantCulture) };
                             // A later line for the same path replaces an earlier one, and lines
                             // without exactly four fields or with a bad hash are skipped.
-                            map[p[3]] = it;
+                            map[p[3]] = new Item { Sha = p[0], Size = long.Parse(p[1], CultureInfo.InvariantCulture), Ticks = long.Parse(p[2], CultureInfo.InvariantCulture) };
                         }
                     }
                 }
