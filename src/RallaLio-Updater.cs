@@ -264,8 +264,8 @@ namespace RallaLio
     }
 
     // Estado que acompanha a janela do início ao fim. O trabalho pesado — manifesto,
-    // componentes e cliente — continua na thread de segundo plano, como hoje: aqui só
-    // entra o que a janela precisa mostrar antes de abrir, e cada etapa tem um teto.
+    // componentes e cliente — continua na thread de segundo plano: aqui só entra o
+    // que a janela precisa mostrar antes de abrir, e cada etapa tem um teto.
     internal sealed class Bootstrap
     {
         const int FeedBudgetMs = 5000;
