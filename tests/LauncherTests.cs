@@ -26,9 +26,8 @@ namespace RallaLio.Tests
 
         static Manifest Sample(string baseUrl)
         {
-            Manifest m = Manifest.Parse("RALLALIO-MANIFEST 1\nversion\t9.9\nmirror\t" + baseUrl + "\nfeed\t" + baseUrl
+            return Manifest.Parse("RALLALIO-MANIFEST 1\nversion\t9.9\nmirror\t" + baseUrl + "\nfeed\t" + baseUrl
                 + "feed.txt\nallow\t127.0.0.1\nF\t" + Sha(new byte[0]) + "\t0\t20\t-\tsystem/vazio.txt\n");
-            return m;
         }
 
         // Confia na chave do teste só enquanto a ação roda.
